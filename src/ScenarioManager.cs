@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
@@ -62,14 +63,15 @@ public class ScenarioManager : MonoBehaviour
 
     public void GoToNode(string nodeID)
     {
-        // If the ID is not found, the method returns early. The previous text, images and typing
-        // state stay on screen, and currentNode becomes null, which makes the next click throw.
-        currentNode = currentScenario.GetNodeByID(nodeID);
+        // If the ID is not found, the method returns early. The current node, its text, images and
+        // typing state stay as they are.
+        ScenarioNode nextNode = currentScenario.GetNodeByID(nodeID);
 
-        if (currentNode == null)
+        if (nextNode == null)
         {
             return;
         }
+        currentNode = nextNode;
 
         // 名前と本文をセット
         speakerNameText.text = currentNode.speakerName;
@@ -118,7 +120,7 @@ public class ScenarioManager : MonoBehaviour
             if (profile.characterName == currentNode.speakerName)
             {
                 // A matching profile wins even if its voiceBlips is empty. That silences normal
-                // letters and makes ! or ? throw without a dedicated SE.
+                // letters, and ! or ? too without a dedicated SE.
                 currentVoiceBlips = profile.voiceBlips;
                 break;
             }
@@ -164,16 +166,16 @@ public class ScenarioManager : MonoBehaviour
                     if (letter == '！' || letter == '!')
                     {
                         voiceSource.pitch = exclamationPitch;
-                        // With no dedicated clip, this uses the first blip, which throws if
+                        // With no dedicated clip, this uses the first blip, and plays nothing if
                         // currentVoiceBlips is null or empty.
-                        AudioClip exclamationClip = exclamationSE != null ? exclamationSE : currentVoiceBlips[0];
-                        voiceSource.PlayOneShot(exclamationClip, voiceVolume);
+                        AudioClip exclamationClip = exclamationSE != null ? exclamationSE : currentVoiceBlips?.FirstOrDefault();
+                        if (exclamationClip != null) voiceSource.PlayOneShot(exclamationClip, voiceVolume);
                     }
                     else if (letter == '？' || letter == '?')
                     {
                         voiceSource.pitch = questionPitch;
-                        AudioClip questionClip = questionSE != null ? questionSE : currentVoiceBlips[0];
-                        voiceSource.PlayOneShot(questionClip, voiceVolume);
+                        AudioClip questionClip = questionSE != null ? questionSE : currentVoiceBlips?.FirstOrDefault();
+                        if (questionClip != null) voiceSource.PlayOneShot(questionClip, voiceVolume);
                     }
                 }
                 // 通常の文字
