@@ -78,15 +78,16 @@ void Walk(Transform transform, StringBuilder text, List<Button> buttons)
     if (!shownObject.activeSelf) return;
     var image = transform.GetComponent<Image>();
     if (image != null && image.sprite != null) text.Append($"{shownObject.name}: {image.sprite.name}\n");
-    var label = shownObject.GetComponentInChildren<TextMeshProUGUI>();
     if (transform.GetComponent<Button>() is Button button)
     {
+        var label = shownObject.GetComponentInChildren<TextMeshProUGUI>();
         if (label == null) return; // the screen-wide button: Enter clicks it
         buttons.Add(button);
         text.Append($"[{buttons.Count}] {label.text}\n");
         return;
     }
-    if (transform.GetComponent<TextMeshProUGUI>() != null) text.Append($"{shownObject.name}: {label.text}\n");
+    if (transform.GetComponent<TextMeshProUGUI>() is TextMeshProUGUI shownText)
+        text.Append($"{shownObject.name}: {shownText.text}\n");
     foreach (Transform child in transform) Walk(child, text, buttons);
 }
 
